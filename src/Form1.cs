@@ -363,8 +363,10 @@ namespace TifInsertApp
 						MessageBox.Show("Image " + file.Text + 
 							" only contains " + ImgCol.Count + 
 							" pages, so cannot insert image at page " + 
-							(numPage.Value -1), "Error", 
+							numPage.Value, "Error", 
 							MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+						afs.Dispose();
+						ImgCol.Clear();
 						return;
 					}
 					// The page box is 1-based (1 to 1000) and the collection is 0-based, so page 1
