@@ -332,6 +332,8 @@ namespace TifInsertApp
 			{
 				pb1.Maximum = lvw1.Items.Count;
 				pb1.Step = 1;
+				// Go stays disabled until this run ends, so no second run shares ImgCol.
+				button1.Enabled = false;
 				Thread t = new Thread(new ThreadStart(go));
 				t.Name = "goThread";
 				t.Start();
@@ -345,47 +347,67 @@ namespace TifInsertApp
 
 		private void go()
 		{
+			AtalaFileStream afs = null;
 			try
 			{
-				AtalaFileStream afs;
-				foreach(ListViewItem file in lvw1.Items)
+				// The controls are read and updated on the window's own thread, while it is open.
+				ListViewItem[] files = null;
+				decimal page = 0;
+				bool useGC = false;
+				Invoke(new MethodInvoker(delegate
+				{
+					files = new ListViewItem[lvw1.Items.Count];
+					lvw1.Items.CopyTo(files, 0);
+					page = numPage.Value;
+					useGC = chkGC.Checked;
+				}));
+				foreach(ListViewItem file in files)
 				{
 					afs = new AtalaFileStream(file.Text, FileMode.Open, FileAccess.Read);
 					// The bar steps when a file is opened, one step per file up to the count set
 					// as Maximum.
-					pb1.PerformStep();
+					if(IsHandleCreated)
+						Invoke(new MethodInvoker(pb1.PerformStep));
 					ImgCol.ReadImages(afs, null);
 					// An index equal to Count appends after the last page. For example, a 3-page
 					// file accepts page 4 and rejects page 5. The return stops all remaining
 					// files, not just this one.
-					if(numPage.Value - 1 > ImgCol.Count)
+					if(page - 1 > ImgCol.Count)
 					{
 						MessageBox.Show("Image " + file.Text + 
 							" only contains " + ImgCol.Count + 
 							" pages, so cannot insert image at page " + 
-							numPage.Value, "Error", 
+							page, "Error", 
 							MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-						afs.Dispose();
-						ImgCol.Clear();
 						return;
 					}
 					// The page box is 1-based (1 to 1000) and the collection is 0-based, so page 1
 					// inserts at index 0 and the image becomes the first page.
-					ImgCol.Insert((int)numPage.Value - 1, insertImage);
-					ImgCol.Save(file.Text, new TiffEncoder(TiffCompression.Lzw), null);
+					ImgCol.Insert((int)page - 1, insertImage);
+					// The read stream is closed before the file is written over.
 					afs.Flush();
 					afs.Dispose();
+					ImgCol.Save(file.Text, new TiffEncoder(TiffCompression.Lzw), null);
 					ImgCol.Clear();
 					ImgCol.Dispose();
-					if(chkGC.Checked)
+					if(useGC)
 						GC.Collect();
 				}
-				pb1.Value = 0;
+				if(IsHandleCreated)
+					Invoke(new MethodInvoker(delegate { pb1.Value = 0; }));
 			}
 			catch(Exception d)
 			{
 				MessageBox.Show("Error in Go: " + d.ToString(), "Error",
 					MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+			finally
+			{
+				if(afs != null)
+					afs.Dispose();
+				ImgCol.Clear();
+				if(IsHandleCreated)
+					Invoke(new MethodInvoker(delegate { button1.Enabled = true; }));
 			}
 		}
 

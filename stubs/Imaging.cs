@@ -105,11 +105,11 @@ namespace Atalasoft.Imaging
 		}
 
 		/// <summary>
-		/// Writes every page to one multi-page TIFF; the file may be open for reading elsewhere.
+		/// Writes every page to one multi-page TIFF.
 		/// </summary>
 		public void Save(string fileName, TiffEncoder encoder, object progress)
 		{
-			using (FileStream file = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
+			using (FileStream file = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
 			using (Tiff tif = Tiff.ClientOpen(fileName, "w", file, new TiffStream()))
 				foreach (AtalaImage page in pages)
 					page.Write(tif, (Compression)encoder.Compression);
@@ -121,13 +121,10 @@ namespace Atalasoft.Imaging
 		}
 	}
 
-	/// <summary>
-	/// A file stream that lets the same file be opened again, for writing, while it is open.
-	/// </summary>
 	public class AtalaFileStream : FileStream
 	{
 		public AtalaFileStream(string path, FileMode mode, FileAccess access)
-			: base(path, mode, access, FileShare.ReadWrite)
+			: base(path, mode, access)
 		{
 		}
 	}

@@ -36,6 +36,7 @@ namespace TifInsertApp.Tests
 		public void Dispose()
 		{
 			form.Dispose();
+			Control.CheckForIllegalCrossThreadCalls = false;
 			Directory.Delete(root, true);
 		}
 
@@ -77,9 +78,14 @@ namespace TifInsertApp.Tests
 			Get<CheckBox>("chkRec").Checked = true;
 			Get<CheckBox>("chkGC").Checked = useGC;
 			SelectImage();
+			// As under a debugger, a control touched from another thread throws. Mono's MessageBox
+			// on another thread trips it too, so only this run checks it.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			Go(2);
+			Assert.False(Get<Button>("button1").Enabled);
+			Get<Button>("button1").PerformClick();
 			string[] expected = { "10/LZW 99/LZW 11/LZW 12/LZW", "20/LZW 99/LZW 21/LZW 22/LZW", "30/LZW 99/LZW 31/LZW 32/LZW" };
-			WaitFor(() => Get<ProgressBar>("pb1").Value == 0 && paths.Select(Pages).SequenceEqual(expected));
+			WaitFor(() => Get<Button>("button1").Enabled);
 			Assert.Equal(expected, paths.Select(Pages));
 			Assert.Equal(0, Get<ProgressBar>("pb1").Value);
 		}
@@ -91,13 +97,13 @@ namespace TifInsertApp.Tests
 			SelectImage();
 			Answer("OK");
 			Go(5);
-			WaitFor(() => dialogSeen != null && Application.OpenForms.Count == 1);
+			WaitFor(() => Get<Button>("button1").Enabled);
 			Assert.Equal("Error", dialogSeen);
 			Assert.Equal(1, Get<ProgressBar>("pb1").Value);
 			Assert.Equal(new[] { "10/NONE 11/NONE 12/NONE", "20/NONE 21/NONE 22/NONE" }, paths.Take(2).Select(Pages));
 			Go(4);
 			string[] expected = { "10/LZW 11/LZW 12/LZW 99/LZW", "20/LZW 21/LZW 22/LZW 99/LZW" };
-			WaitFor(() => Get<ProgressBar>("pb1").Value == 0 && paths.Take(2).Select(Pages).SequenceEqual(expected));
+			WaitFor(() => Get<Button>("button1").Enabled);
 			Assert.Equal(expected, paths.Take(2).Select(Pages));
 		}
 
