@@ -41,6 +41,8 @@ namespace TifInsertApp
 
 		private bool img;
 		private bool direc;
+		// Set while go() runs; Go stays disabled until then.
+		private bool running;
 		private System.Windows.Forms.ProgressBar pb1;
 		private System.Windows.Forms.CheckBox chkGC;
 
@@ -266,7 +268,7 @@ namespace TifInsertApp
 				scanDir(directory);
 				direc = true;
 			}
-			if(img & direc)
+			if(img & direc & !running)
 				button1.Enabled = true;
 		}
 
@@ -316,7 +318,7 @@ namespace TifInsertApp
 				lblImage.Text = OFD1.FileName;
 				img = true;
 			}
-			if(img & direc)
+			if(img & direc & !running)
 				button1.Enabled = true;
 		}
 
@@ -333,6 +335,7 @@ namespace TifInsertApp
 				pb1.Maximum = lvw1.Items.Count;
 				pb1.Step = 1;
 				// Go stays disabled until this run ends, so no second run shares ImgCol.
+				running = true;
 				button1.Enabled = false;
 				Thread t = new Thread(new ThreadStart(go));
 				t.Name = "goThread";
@@ -407,7 +410,7 @@ namespace TifInsertApp
 					afs.Dispose();
 				ImgCol.Clear();
 				if(IsHandleCreated)
-					Invoke(new MethodInvoker(delegate { button1.Enabled = true; }));
+					Invoke(new MethodInvoker(delegate { running = false; button1.Enabled = true; }));
 			}
 		}
 
