@@ -185,15 +185,14 @@ namespace TifInsertApp.Tests
 		}
 
 		/// <summary>
-		/// Each page's first sample and compression, read while the program may still be writing the file.
+		/// Each page's first sample and compression, or "unreadable".
 		/// </summary>
 		static string Pages(string path)
 		{
 			List<string> pages = new List<string>();
 			try
 			{
-				using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-				using (Tiff tif = Tiff.ClientOpen(path, "r", stream, new TiffStream()))
+				using (Tiff tif = Tiff.Open(path, "r"))
 					do
 					{
 						byte[] row = new byte[tif.ScanlineSize()];
